@@ -1,0 +1,9 @@
+using System;
+
+namespace Core
+{
+    public class MessageEventArgs : EventArgs
+    {
+        public string Message { get; set; }
+    }
+}

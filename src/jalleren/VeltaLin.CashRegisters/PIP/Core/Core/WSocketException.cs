@@ -1,0 +1,15 @@
+using System;
+
+namespace Core
+{
+    public class WSocketException : Exception
+    {
+        public WSocketException()
+        {
+        }
+
+        public WSocketException(string name) : base(name)
+        {
+        }
+    }
+}
