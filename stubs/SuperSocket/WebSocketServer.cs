@@ -38,13 +38,8 @@ namespace SuperSocket.WebSocket
 {
     public class WebSocketSession : WebSocketBehavior
     {
-        private readonly WebSocketServer _server;
+        internal WebSocketServer _server;
         private CloseReason _closeReason = CloseReason.ClientClosing;
-
-        public WebSocketSession(WebSocketServer server)
-        {
-            _server = server;
-        }
 
         public string SessionID => ID;
 
@@ -101,7 +96,7 @@ namespace SuperSocket.WebSocket
         {
             var address = Config.Ip == "Any" ? IPAddress.Any : IPAddress.Parse(Config.Ip);
             _server = new WebSocketSharp.Server.WebSocketServer(address, Config.Port);
-            _server.AddWebSocketService("/", () => new WebSocketSession(this));
+            _server.AddWebSocketService<WebSocketSession>("/", session => session._server = this);
             _server.Start();
             return true;
         }
