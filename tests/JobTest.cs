@@ -89,7 +89,7 @@ namespace BrameVex.Tests
             socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
 
         // The next text message, or null when the server closes the session or nothing comes in time.
-        protected static async Task<string> Receive(ClientWebSocket socket, int milliseconds = 10000)
+        protected static async Task<string> Receive(ClientWebSocket socket, int milliseconds = 5000)
         {
             var buffer = new byte[65536];
             try

@@ -38,7 +38,7 @@ namespace SuperSocket.WebSocket
 {
     public class WebSocketSession : WebSocketBehavior
     {
-        internal WebSocketServer _server;
+        internal WebSocketServer Server;
         private CloseReason _closeReason = CloseReason.ClientClosing;
 
         public string SessionID => ID;
@@ -55,21 +55,21 @@ namespace SuperSocket.WebSocket
             Sessions.CloseSession(ID);
         }
 
-        protected override void OnOpen() => _server.OnNewSessionConnected(this);
+        protected override void OnOpen() => Server.OnNewSessionConnected(this);
 
         protected override void OnMessage(WebSocketSharp.MessageEventArgs e)
         {
-            if (e.RawData.Length > _server.Config.MaxRequestLength)
+            if (e.RawData.Length > Server.Config.MaxRequestLength)
                 Close(CloseReason.ProtocolError);
             else if (e.IsText)
-                _server.OnNewMessageReceived(this, e.Data);
+                Server.OnNewMessageReceived(this, e.Data);
             else
-                _server.OnNewDataReceived(this, e.RawData);
+                Server.OnNewDataReceived(this, e.RawData);
         }
 
         protected override void OnClose(WebSocketSharp.CloseEventArgs e)
         {
-            _server.OnSessionClosed(this, _server.Stopping ? CloseReason.ServerShutdown : _closeReason);
+            Server.OnSessionClosed(this, Server.Stopping ? CloseReason.ServerShutdown : _closeReason);
         }
     }
 
@@ -96,7 +96,7 @@ namespace SuperSocket.WebSocket
         {
             var address = Config.Ip == "Any" ? IPAddress.Any : IPAddress.Parse(Config.Ip);
             _server = new WebSocketSharp.Server.WebSocketServer(address, Config.Port);
-            _server.AddWebSocketService<WebSocketSession>("/", session => session._server = this);
+            _server.AddWebSocketService<WebSocketSession>("/", session => session.Server = this);
             _server.Start();
             return true;
         }
