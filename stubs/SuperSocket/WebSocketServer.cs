@@ -9,7 +9,7 @@ using WebSocketSharp.Server;
 
 namespace SuperSocket.SocketBase
 {
-    public enum SocketMode { Tcp, Udp }
+    public enum SocketMode { Tcp }
 
     public enum CloseReason { ServerShutdown, ServerClosing, ClientClosing, ProtocolError }
 
@@ -88,7 +88,7 @@ namespace SuperSocket.WebSocket
         public bool Setup(RootConfig rootConfig, ServerConfig config)
         {
             Config = config;
-            return config.Mode == SocketMode.Tcp && config.Port > 0 && config.Port <= IPEndPoint.MaxPort
+            return config.Port > 0 && config.Port <= IPEndPoint.MaxPort
                 && (config.Ip == "Any" || IPAddress.TryParse(config.Ip, out _));
         }
 
