@@ -31,6 +31,29 @@ namespace BrameVex.Tests
             new WebServer(new DorleZo100WebServerMessage()).Initialize();
         }
 
+        private class OtherFileSettings : Configurations
+        {
+            public OtherFileSettings(string file) : base("fiscalDevice", file) { }
+            public string SerialNo { get => GetStr("serialNo"); set => SetAttribute("serialNo", value); }
+            public byte PortValue => GetByte("port");
+        }
+
+        [Fact]
+        public void Settings_OnAnotherFile_AreReadAndSavedThere()
+        {
+            new ConfigurationFiscalDevice().SetPortANDIP("2", "");
+            var settings = new OtherFileSettings(Folder + "Other.config");
+
+            Assert.Equal(1, settings.PortValue);
+            settings.LogsFolder = Folder;
+            settings.SerialNo = "DEV00000007";
+
+            Assert.Equal(Folder, settings.LogsFolder);
+            Assert.Equal("DEV00000007", settings.SerialNo);
+            Assert.Equal("", new ConfigurationFiscalDevice().SerialNo);
+            Assert.Equal("2", new ConfigurationFiscalDevice().Port);
+        }
+
         [Fact]
         public async Task StartServer_GreetsTheClientAndShowsIt()
         {
@@ -59,6 +82,21 @@ namespace BrameVex.Tests
             Assert.Null(await Receive(second));
             Assert.Equal(WebSocketState.CloseReceived, second.State);
             Assert.Equal(WebSocketState.Open, first.State);
+        }
+
+        [Fact]
+        public async Task StartServer_ManyClientsAtOnce_AdmitsOnlyMaxClients()
+        {
+            var port = SaveSettings();
+            StartServer();
+            ThreadPool.SetMinThreads(64, 64); // enough threads for the sessions to open at the same time
+
+            var clients = await Task.WhenAll(Enumerable.Range(0, 30).Select(async _ => { var client = await Connect(port); return (client, answer: await Receive(client)); }));
+
+            Assert.Equal(5, clients.Count(client => client.answer != null));
+            Assert.Equal(string.Format(Said("server_info").Replace("\\n", "\n"), "Active", 5, 5), Server.Info());
+            foreach (var client in clients)
+                client.client.Dispose();
         }
 
         [Fact]

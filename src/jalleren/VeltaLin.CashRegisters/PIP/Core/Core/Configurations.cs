@@ -68,7 +68,7 @@ namespace Core
                     .Elements(SettingsTag)
                     .Elements("var").SingleOrDefault(x => (string)x.Attribute("key") == key)
                     .SetAttributeValue("value", value);
-                xmlDoc.Save(ConfigurationConstants.ConfFile);
+                xmlDoc.Save(_configurationFile);
             }
             catch (NullReferenceException)
             {
@@ -88,7 +88,7 @@ namespace Core
                 xmlDoc.Element("pegasusSettings")
                     .Elements("var").SingleOrDefault(x => (string)x.Attribute("key") == key)
                     .SetAttributeValue("value", value);
-                xmlDoc.Save(ConfigurationConstants.ConfFile);
+                xmlDoc.Save(_configurationFile);
             }
             catch (NullReferenceException)
             {
@@ -189,7 +189,7 @@ namespace Core
 
         protected byte GetByte(string key)
         {
-            var xmlDoc = XDocument.Load(ConfigurationConstants.ConfFile);
+            var xmlDoc = XDocument.Load(_configurationFile);
             try
             {
                 if (!byte.TryParse(xmlDoc.Element("pegasusSettings")

@@ -83,8 +83,11 @@ namespace Core
 
         public string Info()
         {
-            return string.Format(Dictionary.Get("server_info"),
-                (Status)ServerStatus, _clients.Count, _maxClients).Replace("\\n","\n");
+            lock (_clients)
+            {
+                return string.Format(Dictionary.Get("server_info"),
+                    (Status)ServerStatus, _clients.Count, _maxClients).Replace("\\n","\n");
+            }
         }
 
         public void Start()
@@ -97,18 +100,24 @@ namespace Core
         public void Stop()
         {
             ServerStatus = (int)Status.Inactive;
-            _clients.Clear();
+            lock (_clients)
+            {
+                _clients.Clear();
+            }
             _wsServer.Stop();
             OnServerDisplayMessageToScreen(Dictionary.Get("server_stopped"));
         }
 
         public Client GetClient(string sessionID)
         {
-            if (!_clients.TryGetValue(sessionID, out var client))
+            lock (_clients)
             {
-                throw new KeyNotFoundException(Dictionary.Get("client_not_in_list"));
+                if (!_clients.TryGetValue(sessionID, out var client))
+                {
+                    throw new KeyNotFoundException(Dictionary.Get("client_not_in_list"));
+                }
+                return client;
             }
-            return client;
         }
 
         //IDisposable
@@ -140,16 +149,20 @@ namespace Core
 
         private void WsServerOnNewSessionConnected(WebSocketSession session)
         {
-            if (_clients.Count >= _maxClients)
+            Client client;
+            lock (_clients)
             {
-                session.Close();
-                _logger.LogError(string.Format(Dictionary.Get("max_clients_reached"), session.SessionID));
-                return;
+                if (_clients.Count >= _maxClients)
+                {
+                    session.Close();
+                    _logger.LogError(string.Format(Dictionary.Get("max_clients_reached"), session.SessionID));
+                    return;
+                }
+                _logger.LogInfo("Client connected, SessionID: " + session.SessionID + " StartTime(" + session.StartTime +
+                                ")");
+                client = new Client(_logger, session, session.SessionID, session.StartTime, _messageObject);
+                _clients.Add(session.SessionID, client);
             }
-            _logger.LogInfo("Client connected, SessionID: " + session.SessionID + " StartTime(" + session.StartTime +
-                            ")");
-            var client = new Client(_logger, session, session.SessionID, session.StartTime, _messageObject);
-            _clients.Add(session.SessionID, client);
             OnServerDisplayMessageToScreen(string.Format(Dictionary.Get("client_connected"), session.SessionID));
 
 
@@ -167,7 +180,10 @@ namespace Core
         private void WsServerOnSessionClosed(WebSocketSession session, SuperSocket.SocketBase.CloseReason value)
         {
             _logger.LogInfo("Session ended: " + session.SessionID + " Close Reason: " + value);
-            _clients.Remove(session.SessionID);
+            lock (_clients)
+            {
+                _clients.Remove(session.SessionID);
+            }
             OnServerDisplayMessageToScreen(string.Format(Dictionary.Get("client_disconnected"), session.SessionID));
         }
 
