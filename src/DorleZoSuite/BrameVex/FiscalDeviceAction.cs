@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using Core;
 using System.IO;
+using System.Linq;
 
 namespace DallaDex
 {
@@ -45,23 +46,23 @@ namespace DallaDex
             try
             {
                 short iRet;
-                byte[] mFilename = Encoding.UTF8.GetBytes(config.LogsFolder + config.LogFile);
-                byte[] mBackup = Encoding.UTF8.GetBytes(config.BackUpPath);
-                byte[] mBaseDir = Encoding.UTF8.GetBytes(config.FiscalDeviceFolder + config.Path);
+                byte[] mFilename = Encoding.UTF8.GetBytes(config.LogsFolder + config.LogFile + "\0");
+                byte[] mBackup = Encoding.UTF8.GetBytes(config.BackUpPath + "\0");
+                byte[] mBaseDir = Encoding.UTF8.GetBytes(config.FiscalDeviceFolder + config.Path + "\0");
                 if (config.DebugMode == 1)
                     DocMsign.FSL_SetDebug(null, mFilename, true);
                 _logger.LogInfo("Before FSL_SetProgress ");
                 DocMsign.FSL_SetProgress(1, null);
-                if (System.Text.Encoding.UTF8.GetString(mBackup) != "")
+                if (config.BackUpPath != "")
                 {
-                    _logger.LogInfo("Before FSL_SetBackup to " + System.Text.Encoding.UTF8.GetString(mBackup));
+                    _logger.LogInfo("Before FSL_SetBackup to " + config.BackUpPath);
                     DocMsign.FSL_SetBackup(mBackup);
                 }
                 _logger.LogInfo("Before CVB_FSL_SelectDevice ");
                 if (connection_type == 1) { 
-                    iRet = DocMsign.CVB_FSL_SelectDevice(SerialNo, 1, null, mBaseDir, Port);
+                    iRet = DocMsign.CVB_FSL_SelectDevice(SerialNo.Concat(new byte[] { 0 }).ToArray(), 1, null, mBaseDir, Port);
                 } else {
-                    iRet = DocMsign.CVB_FSL_SelectDevice(SerialNo, 2, IP, mBaseDir, 0);
+                    iRet = DocMsign.CVB_FSL_SelectDevice(SerialNo.Concat(new byte[] { 0 }).ToArray(), 2, IP.Concat(new byte[] { 0 }).ToArray(), mBaseDir, 0);
                 }
                 if (iRet != 0)
                 {

@@ -147,7 +147,7 @@ namespace DallaDex
             try
             {
                 Encoding encASCII = Encoding.GetEncoding("iso-8859-7");
-                if (DocMsign.RET_FSL_SignDocument(encASCII.GetBytes(aTxtPath), out vBSign, out PATH) != 0)
+                if (DocMsign.RET_FSL_SignDocument(encASCII.GetBytes(aTxtPath + "\0"), out vBSign, out PATH) != 0)
                     return false;
 
                 short ret = DocMsign.CVB_FSL_InvData(

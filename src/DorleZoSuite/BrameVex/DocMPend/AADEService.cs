@@ -71,7 +71,8 @@ namespace DallaDex.DocMPend
                 {
                     process.StartInfo.FileName = "cmd.exe";
                     process.StartInfo.Verb = "RunAs";
-                    process.StartInfo.UseShellExecute = false;
+                    // the RunAs verb (elevation) is carried out only by the Windows shell
+                    process.StartInfo.UseShellExecute = Environment.OSVersion.Platform == PlatformID.Win32NT;
                     process.StartInfo.Arguments = command;
                     process.Start();
                 }
