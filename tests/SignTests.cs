@@ -59,7 +59,8 @@ namespace BrameVex.Tests
             }
 
             Assert.NotEqual(signatures[0].Split(' ')[0], signatures[1].Split(' ')[0]);
-            Assert.Empty(Directory.GetFiles(Folder + "device/a/"));
+            // the answer goes out before the action deletes its _a file
+            Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(Folder + "device/a/").Length == 0, 5000));
         }
 
         [Fact]
