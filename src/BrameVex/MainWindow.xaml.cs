@@ -228,7 +228,7 @@ namespace BrameVex
         }
         private void StopServer_Click(object sender, RoutedEventArgs e)
         {
-            if ((_webServer != null) && (_webServer.ServerStatus == 1))
+            if ((_webServer != null) && (_webServer.ServerStatus == (int)Core.WebServer.Status.Active))
             {
                 _webServer.Stop();
             }

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using SuperSocket.WebSocket;
 using System;
-using System.CodeDom;
 
 namespace Core
 {
@@ -18,7 +17,7 @@ namespace Core
         public Client(ILogger logger, WebSocketSession WSSession, string sessionId, DateTime startTime, AbstractWebServerMessage messageObject)
         {
             _logger = logger;
-            _WSSession = WSSession; ;
+            _WSSession = WSSession;
             _messageObject = messageObject;
         }
 

@@ -1,5 +1,3 @@
-using Core;
-
 namespace Core
 {
     public class ConfigurationWebSocket : Configurations

@@ -41,11 +41,11 @@ namespace Core
 
         public void Initialize()
         {
-            var dorleZo100Conf = new ConfigurationWebSocket();
-            _logfile = dorleZo100Conf.LogsFolder + dorleZo100Conf.LogFile;
-            _port = dorleZo100Conf.PortValue;
-            _maxRequestLengthValue = dorleZo100Conf.MaxRequestLengthValue;
-            _maxClients = dorleZo100Conf.MaxClientsValue;
+            var config = new ConfigurationWebSocket();
+            _logfile = config.LogsFolder + config.LogFile;
+            _port = config.PortValue;
+            _maxRequestLengthValue = config.MaxRequestLengthValue;
+            _maxClients = config.MaxClientsValue;
 
             try
             {
@@ -55,8 +55,7 @@ namespace Core
 
                 _wsServer = new WebSocketServer();
 
-                var _rootconf = new RootConfig();
-                var _serverconf = new ServerConfig
+                var serverConfig = new ServerConfig
                 {
                     Name = "SuperWebSocket",
                     Ip = "Any",
@@ -65,7 +64,7 @@ namespace Core
                     MaxRequestLength = _maxRequestLengthValue
                 };
 
-                if (!_wsServer.Setup(_rootconf, _serverconf))
+                if (!_wsServer.Setup(new RootConfig(), serverConfig))
                 {
                     throw new WSocketException();
                 }
