@@ -60,7 +60,7 @@ namespace DallaDex
         [DllImport(DocMsignFilePath)]
         public static extern void FSL_SetProgress(int fEnable, string fnProgress);
         [DllImport(DocMsignFilePath)]
-        public static extern void FSL_SetBackup(byte[] tt1);
+        public static extern void FSL_SetBackup(byte[] strBackupPath);
         /// <summary>
         /// Sign a text file
         /// </summary>

@@ -99,8 +99,7 @@ namespace DallaDex
         public void DemoDeviceExecute()
         {
             string document = "€άςA98E3731C01AC8ACE62C4C4291A95CC71D514 0003 00000287 2007231636 DEM00000001-AFM456789;AFM456789;DEM00000001;;2001111111;0001;000001;0059;162; ;61;11.54;0;0;0;0;0.46;0;0;0;12;0;€άς3456789012345678901234567890123456789-https://www1.aade.gr/tameiakes/myweb/q1.php?SIGDEM0000000100000287€άςA98E3731C01AC8ACE62C4C4291A95CC71D51411.54";
-            Byte[] tmpSource = Encoding.Default.GetBytes(document);
-            Signature = Encoding.Convert(Encoding.Default, Encoding.UTF8, tmpSource);
+            Signature = Encoding.Convert(Encoding.Default, Encoding.UTF8, Encoding.Default.GetBytes(document));
             ResultCode = true;
             OnSendActionToWebApp();
         }
@@ -110,22 +109,19 @@ namespace DallaDex
             RestConsumer restConsumer = new RestConsumer(WebServerMessageOrigin + "/pegasus_cloud_app/ca_server01/a55to_json.php", "?id=" + Id + "&a55_nr01=" + DocumentNr01);
             try
             {
-                int iaux = 0;
-                String taux;
+                int eDataIndex = 0;
                 restConsumer.Execute();
                 JObject jsonResponse = JObject.Parse(restConsumer.Result);
                 if (!(Boolean)jsonResponse.GetValue("ok", System.StringComparison.Ordinal)) { throw new Exception((String)jsonResponse.GetValue("msg", System.StringComparison.Ordinal)); }
                 if (String.IsNullOrWhiteSpace((String)jsonResponse.GetValue("document", System.StringComparison.Ordinal)) || jsonResponse.GetValue("_e_arr", System.StringComparison.Ordinal) == null) throw new JsonReaderException();
-                taux = (String)jsonResponse.GetValue("document", System.StringComparison.Ordinal);
-                Document = Convert.FromBase64String(taux);
+                Document = Convert.FromBase64String((String)jsonResponse.GetValue("document", System.StringComparison.Ordinal));
                 foreach (var item in jsonResponse.SelectToken("_e_arr"))
                 {
-                    if (iaux == 17)
+                    if (eDataIndex == eData.Length)
                         throw new ArgumentException();
-                    Byte[] edata = Encoding.UTF8.GetBytes(item.ToString());
-                    eData[iaux++] = edata;
+                    eData[eDataIndex++] = Encoding.UTF8.GetBytes(item.ToString());
                 }
-                if (iaux != 17)
+                if (eDataIndex != eData.Length)
                     throw new ArgumentException();
             }
             catch (Exception ex)
@@ -146,36 +142,35 @@ namespace DallaDex
             String signed;
             try
             {
-                Encoding encASCII = Encoding.GetEncoding("iso-8859-7");
-                if (DocMsign.RET_FSL_SignDocument(encASCII.GetBytes(aTxtPath + "\0"), out vBSign, out PATH) != 0)
+                Encoding encGreek = Encoding.GetEncoding("iso-8859-7");
+                if (DocMsign.RET_FSL_SignDocument(encGreek.GetBytes(aTxtPath + "\0"), out vBSign, out PATH) != 0)
                     return false;
 
                 short ret = DocMsign.CVB_FSL_InvData(
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[0]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[1]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[2]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[3]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[4]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[5]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[6]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[7]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[8]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[9]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[10]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[11]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[12]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[13]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[14]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[15]),
-                    Encoding.Convert(Encoding.UTF8, encASCII, eData[16]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[0]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[1]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[2]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[3]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[4]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[5]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[6]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[7]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[8]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[9]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[10]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[11]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[12]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[13]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[14]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[15]),
+                    Encoding.Convert(Encoding.UTF8, encGreek, eData[16]),
                     out signed
                 );
 
                 if (ret != 0)
                     return false;
 
-                Byte[] tmpSource = encASCII.GetBytes(signed);
-                Signature = Encoding.Convert(encASCII, Encoding.UTF8, tmpSource);
+                Signature = Encoding.Convert(encGreek, Encoding.UTF8, encGreek.GetBytes(signed));
                 return true;
             }
             catch (Exception)
@@ -186,16 +181,14 @@ namespace DallaDex
 
         void PrintTestPDF()
         {
-            Byte[] bytes = Document;
             if (File.Exists("./test.pdf"))
             {
                 File.Delete("./test.pdf");
             }
             using (FileStream fs = new FileStream("./test.pdf", FileMode.CreateNew))
             {
-                Byte[] info = bytes;
                 BinaryWriter bw = new BinaryWriter(fs);
-                bw.Write(info, 0, info.Length);
+                bw.Write(Document, 0, Document.Length);
                 bw.Close();
             }
         }

@@ -30,8 +30,8 @@ namespace DallaDex
                     throw new Exception(Dictionary.Get("connect_to_fiscal_dev_exception"));
                 if (!IsDemoDevice())
                 {
-                    int et = 0;
-                    Int16 iRet = DocMsign.Upload_STXT_FILE(ref et, UploadURL, UploadPort, "", "", UploadPass);
+                    int errorCode = 0;
+                    Int16 iRet = DocMsign.Upload_STXT_FILE(ref errorCode, UploadURL, UploadPort, "", "", UploadPass);
                     if (iRet != 0)
                         throw new Exception(Dictionary.Get("fiscal_dev_error") + "Upload Pending Receipts (" + (DocMsign.ResultCodes)iRet + ")" );
                 }
