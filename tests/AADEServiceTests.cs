@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BrameVex.Tests
 {
-    // Job 9: Upload Register, Upload Activate, Upload Delete, through the cmd.exe stand-in, which logs each command.
+    // Upload Register, Upload Activate, Upload Delete, through the cmd.exe stand-in, which logs each command.
     public class AADEServiceTests : JobTest
     {
         private readonly string _log;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BrameVex.Tests
 {
-    // Jobs 6 to 8: Register, Z with the upload of pending receipts, Change Titles, on the device stand-in.
+    // Register, Z with the upload of pending receipts, Change Titles, on the device stand-in.
     public class FiscalDeviceTests : JobTest
     {
         private static readonly byte[] Serial = Encoding.Default.GetBytes("DEV00000042");

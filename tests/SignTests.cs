@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BrameVex.Tests
 {
-    // Job 5: a web page signs documents over the WebSocket; its Origin is the web application's server stand-in.
+    // A web page signs documents over the WebSocket; its Origin is the web application's server stand-in.
     public class SignTests : JobTest
     {
         private const string Fields = "094019245|123456789|C01|173|A|{0}|10.00|0|0|0|0|2.40|0|0|0|12.40|EUR";

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BrameVex.Tests
 {
-    // Jobs 1 to 4: start the program, Start Server, Stop Server, Server Info.
+    // Start the program, Start Server, Stop Server, Server Info.
     public class WebServerTests : JobTest
     {
         [Fact]
